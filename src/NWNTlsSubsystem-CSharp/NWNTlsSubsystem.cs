@@ -438,7 +438,7 @@ namespace NWN.TlsSubsystem
 		{
 			try
 			{
-				using (var ecdsa = new System.Security.Cryptography.ECDsaCng(384))
+				using (var ecdsa = System.Security.Cryptography.ECDsa.Create(System.Security.Cryptography.ECCurve.NamedCurves.nistP384))
 				{
 					var certRequestType = Type.GetType("System.Security.Cryptography.X509Certificates.CertificateRequest, System.Core, Version=4.0.0.0, Culture=neutral, PublicKeyToken=b77a5c561934e089");
 					if (certRequestType == null)
@@ -633,6 +633,8 @@ namespace NWN.TlsSubsystem
 			if (Method.IsAbstract)
 				return;
 			if (Method.ContainsGenericParameters)
+				return;
+			if ((Method.MethodImplementationFlags & System.Reflection.MethodImplAttributes.Runtime) != 0)
 				return;
 
 			RuntimeHelpers.PrepareMethod(Method.MethodHandle);

@@ -51,10 +51,6 @@ namespace NWN.TlsSubsystem
         {
             if (Shutdown)
                 throw new InvalidOperationException("Stream is shutdown.");
-            if (count == 0)
-                throw new InvalidOperationException("Read of 0 bytes is not permitted.");
-            if (System.Threading.Thread.CurrentThread.ManagedThreadId != ThreadId)
-                throw new InvalidOperationException("PushStream invoked on incorrect thread.");
 
             PushStreamAsyncResult Ar = new PushStreamAsyncResult(state, callback, buffer, offset, count);
             bool CompleteSynchronously = false;
@@ -93,8 +89,6 @@ namespace NWN.TlsSubsystem
         public override int EndRead(IAsyncResult asyncResult)
         {
             PushStreamAsyncResult Ar = (PushStreamAsyncResult)asyncResult;
-            if (System.Threading.Thread.CurrentThread.ManagedThreadId != ThreadId)
-                throw new InvalidOperationException("PushStream invoked on incorrect thread.");
 
             if (!Ar.IsCompleted)
             {
@@ -127,8 +121,6 @@ namespace NWN.TlsSubsystem
                 throw new InvalidOperationException("Stream is shutdown.");
             if (count == 0)
                 throw new InvalidOperationException("Write of 0 bytes is not permitted.");
-            if (System.Threading.Thread.CurrentThread.ManagedThreadId != ThreadId)
-                throw new InvalidOperationException("PushStream invoked on incorrect thread.");
 
             lock (WriteData)
                 WriteData.AddRange(new ArraySegment<byte>(buffer, offset, count));
@@ -142,8 +134,6 @@ namespace NWN.TlsSubsystem
                 throw new InvalidOperationException("Stream is shutdown.");
             if (count == 0)
                 throw new InvalidOperationException("Write of 0 bytes is not permitted.");
-            if (System.Threading.Thread.CurrentThread.ManagedThreadId != ThreadId)
-                throw new InvalidOperationException("PushStream invoked on incorrect thread.");
 
             PushStreamAsyncResult Ar = new PushStreamAsyncResult(state, callback, buffer, offset, count);
             TlsChannelManager.DebugPrint("PushStream.BeginWrite: Handling synchronous BeginWrite.");
@@ -157,8 +147,6 @@ namespace NWN.TlsSubsystem
         public override void EndWrite(IAsyncResult asyncResult)
         {
             PushStreamAsyncResult Ar = (PushStreamAsyncResult)asyncResult;
-            if (System.Threading.Thread.CurrentThread.ManagedThreadId != ThreadId)
-                throw new InvalidOperationException("PushStream invoked on incorrect thread.");
 
             if (!Ar.IsCompleted)
             {

@@ -199,5 +199,18 @@ namespace NWN.TlsSubsystem.Tests
             TlsChannelManager.DeleteTlsChannel(Client);
             TlsChannelManager.DeleteTlsChannel(Server);
         }
+
+        [Fact]
+        public void AsyncCompletionSignalByteIsSetDuringHandshake()
+        {
+            IntPtr Signal = Marshal.AllocHGlobal(1); // left allocated: the library keeps writing to it
+            Marshal.WriteByte(Signal, 0);
+            TlsChannelManager.SetAsyncCompletionSignalByte(Signal);
+
+            var (Client, Server) = Handshake(0);
+            Assert.Equal(1, Marshal.ReadByte(Signal));
+            TlsChannelManager.DeleteTlsChannel(Client);
+            TlsChannelManager.DeleteTlsChannel(Server);
+        }
     }
 }

@@ -194,6 +194,7 @@ namespace NWN.TlsSubsystem
                 AuthenticateTask = ApplicationStream.AuthenticateAsClientAsync(Hostname, null,
                     (SslProtocols)TlsProtocols, false);
             ApplicationStreamAuthenticateTask = AuthenticateTask;
+            AuthenticateTask.ContinueWith(Tsk => NotifyAsyncCompletion());
         }
 
         public void InitiateServerChannel(X509Certificate2 Certificate, bool DisposeCertificate, uint TlsProtocols)
@@ -244,6 +245,7 @@ namespace NWN.TlsSubsystem
                 AuthenicateTask = ApplicationStream.AuthenticateAsServerAsync(Certificate, false,
                     (SslProtocols)TlsProtocols, false);
             ApplicationStreamAuthenticateTask = AuthenicateTask;
+            AuthenicateTask.ContinueWith(Tsk => NotifyAsyncCompletion());
         }
 
         public void DispatchEvents()
@@ -309,6 +311,7 @@ namespace NWN.TlsSubsystem
             Task WriteTask = Task.Factory.FromAsync<byte[], int, int>(
                 ApplicationStream.BeginWrite, ApplicationStream.EndWrite, WriteChunk, offset, count, null);
             ApplicationStreamWriteTask = WriteTask;
+            WriteTask.ContinueWith(Tsk => NotifyAsyncCompletion());
             ApplicationStreamWriteBuffer.Clear();
             TlsChannelManager.DebugPrint("TlsChannel.PostReadToSslStreamIfAppropriate: Posted write.");
         }
@@ -347,6 +350,7 @@ namespace NWN.TlsSubsystem
                 Task<int> ReadTask = Task.Factory.FromAsync(ApplicationStream.BeginRead, ApplicationStream.EndRead,
                     ReadChunk, 0, ReadChunk.Length, null);
                 ApplicationStreamReadTask = ReadTask;
+                ReadTask.ContinueWith(Tsk => NotifyAsyncCompletion());
 
                 // If the read completed instantly, try again.
                 if (!ReadTask.IsCompleted)

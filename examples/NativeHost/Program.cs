@@ -41,7 +41,6 @@ namespace NWN.TlsSubsystem.NativeHost
     {
         static DispatchTable* Table;
         static byte* Signal;
-        static readonly long Deadline = Environment.TickCount64 + 10000;
 
         [UnmanagedCallersOnly(CallConvs = new[] { typeof(CallConvStdcall) })]
         static void DebugTextOut(IntPtr Context, char* Message)
@@ -74,9 +73,10 @@ namespace NWN.TlsSubsystem.NativeHost
             return Count > 0;
         }
 
-        // Moves ciphertext both ways until Done; when a round moves nothing, waits for the signal byte (or 50 ms).
+        // Moves ciphertext both ways until Done, for up to ten seconds; when a round moves nothing, waits for the signal byte (or 50 ms).
         static void Pump(IntPtr Client, IntPtr Server, Func<bool> Done)
         {
+            long Deadline = Environment.TickCount64 + 10000;
             while (!Done())
             {
                 Check(Environment.TickCount64 < Deadline ? 1 : 0, 0, "Pump (time limit)");

@@ -1,11 +1,14 @@
 using System;
 using System.Collections.Concurrent;
 using System.IO;
+using System.Net.Security;
+using System.Reflection;
 using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 using System.Security.Cryptography;
 using System.Text;
 using System.Threading;
+using System.Threading.Tasks;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -182,8 +185,9 @@ namespace NWN.TlsSubsystem.Tests
             TlsChannelManager.DeleteTlsChannel(Server);
         }
 
-        [Fact]
-        public void PlaintextCrossesTheChannelBothWays()
+        // Runs on one worker thread (the channels check it), so that a hang fails the test.
+        [Fact(Timeout = 30000)]
+        public Task PlaintextCrossesTheChannelBothWays() => Task.Run(() =>
         {
             var (Client, Server) = Handshake(0);
             WritePlaintext(Client, "hello");
@@ -196,9 +200,19 @@ namespace NWN.TlsSubsystem.Tests
             Received = "";
             Pump(Client, Server, () => (Received += ReadPlaintext(Client, 64)).Length >= 5);
             Assert.Equal("reply", Received);
+
+            // The client closes the session: its close_notify ends the server's reads in a channel error.
+            var ClientStream = (SslStream)typeof(TlsChannel).GetField("ApplicationStream", BindingFlags.NonPublic | BindingFlags.Instance)
+                .GetValue(GCHandle.FromIntPtr(Client).Target);
+            ClientStream.ShutdownAsync().Wait();
+            var Buffer = new byte[4096];
+            fixed (byte* Data = Buffer)
+                Assert.Equal(-1, TlsChannelManager.WriteTlsChannelCiphertext(Server, (IntPtr)Data,
+                    TlsChannelManager.ReadTlsChannelCiphertext(Client, (IntPtr)Data, Buffer.Length)));
+            Assert.Equal(-1, TlsChannelManager.ReadTlsChannelPlaintext(Server, IntPtr.Zero, 1));
             TlsChannelManager.DeleteTlsChannel(Client);
             TlsChannelManager.DeleteTlsChannel(Server);
-        }
+        });
 
         [Fact]
         public void AsyncCompletionSignalByteIsSetDuringHandshake()

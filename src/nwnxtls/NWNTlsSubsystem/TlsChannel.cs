@@ -340,8 +340,8 @@ namespace NWN.TlsSubsystem
         {
             while (true)
             {
-                // If we can't read, or already have a task in flight, just return.
-                if (!ApplicationStream.CanRead)
+                // If we can't read (or the channel has failed), or already have a task in flight, just return.
+                if (!ApplicationStream.CanRead || ChannelErrorSeen)
                     return;
                 if (ApplicationStreamReadTask != null)
                     return;

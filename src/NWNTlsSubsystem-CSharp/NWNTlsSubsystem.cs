@@ -446,27 +446,27 @@ namespace NWN.TlsSubsystem
 						DebugPrint("CreateTlsCertificate: No CertificateRequest (requires .NET Framework 4.7.2 or above)");
 						return 0;
 					}
-					var ctorCertRequestType = certRequestType.GetConstructor(new Type[] { typeof(string), typeof(System.Security.Cryptography.ECDsa), typeof(System.Security.Cryptography.HashAlgorithmName) });
-					if (ctorCertRequestType == null)
+					var certRequestCtor = certRequestType.GetConstructor(new Type[] { typeof(string), typeof(System.Security.Cryptography.ECDsa), typeof(System.Security.Cryptography.HashAlgorithmName) });
+					if (certRequestCtor == null)
 					{
 						DebugPrint("CreateTlsCertificate: No CertificateRequest constructor (requires .NET Framework 4.7.2 or above)");
 						return 0;
 					}
-					var certRequestDummyMethod = certRequestType.GetMethod("CreateSelfSigned", new Type[] { typeof(DateTimeOffset), typeof(DateTimeOffset) });
-					if (certRequestDummyMethod == null)
+					var createSelfSignedMethod = certRequestType.GetMethod("CreateSelfSigned", new Type[] { typeof(DateTimeOffset), typeof(DateTimeOffset) });
+					if (createSelfSignedMethod == null)
 					{
 						DebugPrint("CreateTlsCertificate: No CertificateRequest CreateSelfSigned method (requires .NET Framework 4.7.2 or above)");
 						return 0;
 					}
 
-					var ctorCertRequest = ctorCertRequestType.Invoke(new Object[] { Hostname, ecdsa, System.Security.Cryptography.HashAlgorithmName.SHA384 });
-					if (ctorCertRequest == null)
+					var certRequest = certRequestCtor.Invoke(new Object[] { Hostname, ecdsa, System.Security.Cryptography.HashAlgorithmName.SHA384 });
+					if (certRequest == null)
 					{
 						DebugPrint("CreateTlsCertificate: Failed to construct CertificateRequest (requires .NET Framework 4.7.2 or above)");
 						return 0;
 					}
 
-					var cert = ((System.Security.Cryptography.X509Certificates.X509Certificate2)(certRequestDummyMethod.Invoke(ctorCertRequest, new Object[] { DateTimeOffset.UtcNow.AddSeconds(-60), DateTimeOffset.UtcNow.AddYears(1000) })));
+					var cert = ((System.Security.Cryptography.X509Certificates.X509Certificate2)(createSelfSignedMethod.Invoke(certRequest, new Object[] { DateTimeOffset.UtcNow.AddSeconds(-60), DateTimeOffset.UtcNow.AddYears(1000) })));
 					using (cert)
 					{
 						System.IO.File.WriteAllBytes(CertificatePath + ".pfx", cert.Export(System.Security.Cryptography.X509Certificates.X509ContentType.Pfx));

@@ -516,11 +516,11 @@ namespace NWN.TlsSubsystem
 
 		internal static void NotifyAsyncCompletion()
 		{
-			var handle = AsyncCompletionSignalByte;
-			if (handle == IntPtr.Zero)
+			var signalByte = AsyncCompletionSignalByte;
+			if (signalByte == IntPtr.Zero)
 				return;
 
-			Marshal.WriteByte(handle, 1);
+			Marshal.WriteByte(signalByte, 1);
 		}
 
 		private static bool CertificateCallback(object sender, X509Certificate certificate, X509Chain chain, SslPolicyErrors sslPolicyErrors)

@@ -610,17 +610,17 @@ namespace NWN.TlsSubsystem
 
 		private static void CompileAllAssemblyCode(System.Reflection.Assembly Asm)
 		{
-			var assemblyCode = Asm.GetTypes();
+			var types = Asm.GetTypes();
 
-			foreach (var code in assemblyCode)
+			foreach (var type in types)
 			{
 				// Compile all methods, constructors, etc. in the type.
-				var constructors = code.GetConstructors(System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Static);
+				var constructors = type.GetConstructors(System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Static);
 				foreach (var constructor in constructors)
 				{
 					CompileMethod(Asm, constructor);
 				}
-				var methods = code.GetMethods(System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Static);
+				var methods = type.GetMethods(System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Static);
 				foreach (var method in methods)
 				{
 					CompileMethod(Asm, method);

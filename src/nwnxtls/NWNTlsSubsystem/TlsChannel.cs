@@ -238,14 +238,14 @@ namespace NWN.TlsSubsystem
                 AuthenticateCertificate = Certificate;
 
             // Create an authenticate task.
-            Task AuthenicateTask;
+            Task AuthenticateTask;
             if (TlsProtocols == 0)
-                AuthenicateTask = ApplicationStream.AuthenticateAsServerAsync(Certificate);
+                AuthenticateTask = ApplicationStream.AuthenticateAsServerAsync(Certificate);
             else
-                AuthenicateTask = ApplicationStream.AuthenticateAsServerAsync(Certificate, false,
+                AuthenticateTask = ApplicationStream.AuthenticateAsServerAsync(Certificate, false,
                     (SslProtocols)TlsProtocols, false);
-            ApplicationStreamAuthenticateTask = AuthenicateTask;
-            AuthenicateTask.ContinueWith(Tsk => NotifyAsyncCompletion());
+            ApplicationStreamAuthenticateTask = AuthenticateTask;
+            AuthenticateTask.ContinueWith(Tsk => NotifyAsyncCompletion());
         }
 
         public void DispatchEvents()
